@@ -97,7 +97,7 @@ namespace reCAPTCHA.Net
         public static IServiceCollection AddGoogleRecaptcha(this IServiceCollection services,
             IConfigurationSection configuration)
         {
-            services.AddHttpClient("GoogleRecaptcha", c => c.BaseAddress = new Uri("https://" + configuration["Domain"]));
+            services.AddHttpClient("GoogleRecaptcha", (provider, c) => c.BaseAddress = new Uri("https://" + provider.GetRequiredService<IOptions<RecaptchaSettings>>().Value.Domain));
             services.Configure<RecaptchaSettings>(configuration);
             services.AddScoped<IRecaptchaService, RecaptchaService>();
             return services;
