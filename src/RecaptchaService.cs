@@ -66,7 +66,7 @@ namespace reCAPTCHA.Net
             {
                 if (string.IsNullOrEmpty(responseCode)) return new RecaptchaResponse(false, "Google recaptcha response is empty");
 
-                var url = string.Format(RecaptchaValidateUrl, recaptchaSettings.SecretKey, Uri.EscapeDataString(responseCode), Uri.EscapeDataString(remoteIp ?? "")) ?? "";
+                var url = string.Format(RecaptchaValidateUrl, recaptchaSettings.SecretKey, Uri.EscapeDataString(responseCode), Uri.EscapeDataString(remoteIp ?? ""));
                 var result = await _client.GetStringAsync(url);
                 var captchaResponse = JsonSerializer.Deserialize<RecaptchaResponse>(result);
 
